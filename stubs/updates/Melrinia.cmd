@@ -1,0 +1,4 @@
+@echo off
+chcp 65001 >nul
+echo Zaślepka klienta gry: klient został uruchomiony.
+pause
