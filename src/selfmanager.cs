@@ -14,7 +14,7 @@ namespace RalvoVio
     internal static class SelfManager
     {
         public static string SelfPath { get { return Path.GetFullPath(System.Reflection.Assembly.GetEntryAssembly().Location); } }
-        public static string InstalledPath { get { return Path.Combine(Config.InstallRoot, "RalvoVio.exe"); } }
+        public static string InstalledPath { get { return Path.Combine(Config.InstallRoot, Config.LauncherExeName); } }
         public static bool IsInstalledCopy { get { return string.Equals(SelfPath, Path.GetFullPath(InstalledPath), StringComparison.OrdinalIgnoreCase); } }
 
         /// <summary>True gdy uruchomiono kopie instalacyjna i biezaca sie konczy (caller wychodzi).
@@ -53,12 +53,12 @@ namespace RalvoVio
         public static void CreateShortcuts()
         {
             string desk = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-            string startMenu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Melrinia OTS");
-            TryShortcut(Path.Combine(desk, "Melrinia OTS.lnk"));
+            string startMenu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), Config.ShortcutName);
+            TryShortcut(Path.Combine(desk, Config.ShortcutName + ".lnk"));
             // A Start menu folder that cannot be created only loses that shortcut; the Save call
             // then fails and is logged.
             try { Directory.CreateDirectory(startMenu); } catch { }
-            TryShortcut(Path.Combine(startMenu, "Melrinia OTS.lnk"));
+            TryShortcut(Path.Combine(startMenu, Config.ShortcutName + ".lnk"));
         }
 
         // WScript.Shell przez poznie wiazanie zamiast referencji COM.
@@ -75,7 +75,7 @@ namespace RalvoVio
                 st.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { Config.InstallRoot });
                 // The ",0" suffix selects the first icon resource inside the exe.
                 st.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { InstalledPath + ",0" });
-                st.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { "Melrinia OTS" });
+                st.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, sc, new object[] { Config.ShortcutName });
                 st.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, sc, null);
             }
             catch (Exception ex) { Log.Write("Skrot " + lnkPath + ": " + ex.Message); }
