@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Runtime.Serialization;
 
 namespace RalvoVio
@@ -13,11 +14,11 @@ namespace RalvoVio
         [DataMember(Name = "version")]  public string Version { get; set; }
         [DataMember(Name = "exe")]      public string Exe { get; set; }
         [DataMember(Name = "appdataDir")] public string AppDataDir { get; set; }
-        [DataMember(Name = "files")]    public System.Collections.Generic.List<ManifestFile> Files { get; set; }
-        [DataMember(Name = "appdata")]  public System.Collections.Generic.List<ManifestFile> AppData { get; set; }
-        [DataMember(Name = "cleanDirs")] public System.Collections.Generic.List<string> CleanDirs { get; set; }
+        [DataMember(Name = "files")]    public List<ManifestFile> Files { get; set; }
+        [DataMember(Name = "appdata")]  public List<ManifestFile> AppData { get; set; }
+        [DataMember(Name = "cleanDirs")] public List<string> CleanDirs { get; set; }
         [DataMember(Name = "launcher")] public ManifestFile Launcher { get; set; }
-        [DataMember(Name = "links")]    public System.Collections.Generic.List<LinkItem> Links { get; set; }
+        [DataMember(Name = "links")]    public List<LinkItem> Links { get; set; }
     }
 
     [DataContract]
@@ -43,7 +44,7 @@ namespace RalvoVio
     [DataContract]
     internal sealed class NewsFile
     {
-        [DataMember(Name = "news")] public System.Collections.Generic.List<NewsItem> News { get; set; }
+        [DataMember(Name = "news")] public List<NewsItem> News { get; set; }
     }
 
     [DataContract]
@@ -102,8 +103,8 @@ namespace RalvoVio
         /// Keyed by file path; size and mtime let a file's cached hash be reused without hashing it
         /// again.
         /// </summary>
-        [DataMember(Name = "files")]   public System.Collections.Generic.Dictionary<string, CachedHash> Files { get; set; }
-        [DataMember(Name = "appdata")] public System.Collections.Generic.Dictionary<string, string> AppData { get; set; }
+        [DataMember(Name = "files")]   public Dictionary<string, CachedHash> Files { get; set; }
+        [DataMember(Name = "appdata")] public Dictionary<string, string> AppData { get; set; }
     }
 
     [DataContract]
@@ -126,8 +127,8 @@ namespace RalvoVio
 
         // Deserializacja nie wywoluje konstruktora: domyslne true ustawiane tutaj,
         // gdy pola "closeOnPlay" brak w pliku.
-        [System.Runtime.Serialization.OnDeserializing]
-        private void OnDeserializing(System.Runtime.Serialization.StreamingContext context)
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
         { CloseOnPlay = true; }
     }
 }
